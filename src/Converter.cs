@@ -3,12 +3,9 @@ using System.Collections;
 using System.Data;
 using System.Data.SqlClient;
 using System.ComponentModel;
-using System.Windows.Forms;
 using System.Collections.Generic;
 using Microsoft.TeamFoundation.WorkItemTracking.Client;
 using Microsoft.TeamFoundation.Client;
-using Microsoft.TeamFoundation.WorkItemTracking.Common;
-using Microsoft.TeamFoundation.VersionControl.Client;
 using System.Text.RegularExpressions;
 using System.IO;
 
@@ -215,16 +212,16 @@ namespace Gemini2TFS
             sb = Regex.Replace(sb, "<br\\s*(/>|>)", Environment.NewLine);
             sb = Regex.Replace(sb, "<li>", Environment.NewLine + "-");
             
-            sb = Regex.Replace(sb, "&nbsp;", " ");
-            // Entities are decoded before tags are stripped, so text such as &lt;b&gt; that was
-            // escaped becomes a literal tag and is then removed.
-            sb = Regex.Replace(sb, "&amp;", "&");
-            sb = Regex.Replace(sb, "&lt;", "<");
-            sb = Regex.Replace(sb, "&gt;", ">");
-
             // The lazy pattern strips every remaining tag, including one that spans lines, because
             // (.|\n) also matches a newline.
             sb = Regex.Replace(sb, "<(.|\\n)*?>", string.Empty);
+
+            sb = Regex.Replace(sb, "&nbsp;", " ");
+            // Entities are decoded after tags are stripped, so text such as &lt;b&gt; that was
+            // escaped stays in the description as text.
+            sb = Regex.Replace(sb, "&amp;", "&");
+            sb = Regex.Replace(sb, "&lt;", "<");
+            sb = Regex.Replace(sb, "&gt;", ">");
 
             item.Description = string.Format("Gemini #{0}\r\n Reported by {1}\r\n", Convert.ToInt32(issue["issueid"]), Convert.ToString(issue["reporteddesc"])) + sb;
         }
@@ -321,7 +318,7 @@ namespace Gemini2TFS
 
         private static string GetServer()
         {
-            string server = "http://tfs.example:8082";
+            string server = Environment.GetEnvironmentVariable("TEAM_FOUNDATION_SERVER_NAME") ?? "http://tfs.example:8082";
             if (server != null)
             {
                 server = server.Trim();

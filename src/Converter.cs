@@ -70,8 +70,14 @@ namespace Gemini2TFS
 
                         string issueType = mapItemType(issue);
 
-                        // When the type is unknown, mapItemType returns an empty name, and that
-                        // name is then used to look up the work item type.
+                        // When the type is unknown, mapItemType returns an empty name; there is no
+                        // work item type to make, so the issue is reported and skipped.
+                        if (issueType.Length == 0)
+                        {
+                            Console.WriteLine("Skipped Gemini #{0}: unknown type '{1}'", issue["issueid"], issue["typedesc"]);
+                            continue;
+                        }
+
                         WorkItemType issueWorkItemType = issueTypes[issueType];
 
                         WorkItem newItem = new WorkItem(issueWorkItemType);
@@ -98,16 +104,19 @@ namespace Gemini2TFS
 
                             setAssignedTo(newItem, issue);
 
-                            setState(newItem, issue);
 
+                            // A Resolved state, attachments, comments and links each call Save, so
+                            // they are added only to an item that is valid.
+                            if (newItem.IsValid())
+                            {
+                                setState(newItem, issue);
 
-                            // Attachments, comments, links and a Resolved state each call Save, so
-                            // the item may already be stored before the IsValid check runs.
-                            addAttachments(DBconn, newItem, issue);
+                                addAttachments(DBconn, newItem, issue);
 
-                            setComments(newItem, issue);
+                                setComments(newItem, issue);
 
-                            addLinks(store, DBconn, newItem, issue);
+                                addLinks(store, DBconn, newItem, issue);
+                            }
 
                             // An invalid item is never saved here; its bad fields are only
                             // printed, and the loop goes on to the next issue.
@@ -217,11 +226,11 @@ namespace Gemini2TFS
             sb = Regex.Replace(sb, "<(.|\\n)*?>", string.Empty);
 
             sb = Regex.Replace(sb, "&nbsp;", " ");
-            // Entities are decoded after tags are stripped, so text such as &lt;b&gt; that was
-            // escaped stays in the description as text.
-            sb = Regex.Replace(sb, "&amp;", "&");
+            // Entities are decoded after tags are stripped, and &amp; last, so text such as
+            // &lt;b&gt; or &amp;lt; that was escaped stays in the description as text.
             sb = Regex.Replace(sb, "&lt;", "<");
             sb = Regex.Replace(sb, "&gt;", ">");
+            sb = Regex.Replace(sb, "&amp;", "&");
 
             item.Description = string.Format("Gemini #{0}\r\n Reported by {1}\r\n", Convert.ToInt32(issue["issueid"]), Convert.ToString(issue["reporteddesc"])) + sb;
         }
@@ -252,8 +261,9 @@ namespace Gemini2TFS
              TFSUserNames.Add("* Unassigned *\t", "John Doe");
 
             // Only an empty name and the unassigned marker with its trailing tab are mapped; any
-            // real assignee name throws KeyNotFoundException.
-            item.Fields["Assigned To"].Value = TFSUserNames[Convert.ToString(issue["assigneddesc"])];   
+            // other assignee name is kept as it is.
+            string assignee = Convert.ToString(issue["assigneddesc"]);
+            item.Fields["Assigned To"].Value = TFSUserNames.GetValueOrDefault(assignee, assignee);
         }
 
 
@@ -389,11 +399,12 @@ namespace Gemini2TFS
 
                     // and now add it to TFS
 
+                    Attachment newAttachment = null;
                     try
                     {
-                        // A failure to attach is logged and skipped, so the issue still migrates
-                        // without that file.
-                        Attachment newAttachment = new Attachment(newFile, "");
+                        // A failure to attach is logged and the attachment taken off the item, so
+                        // the issue still migrates without that file.
+                        newAttachment = new Attachment(newFile, "");
 
 
                         item.Attachments.Add(newAttachment);
@@ -402,6 +413,7 @@ namespace Gemini2TFS
                     }
                     catch (Exception ex)
                     {
+                        item.Attachments.Remove(newAttachment);
                         Console.WriteLine("Error adding attachment to WorkItem " + item.Id + ": " + ex.Message);
                     }
                     
@@ -416,9 +428,8 @@ namespace Gemini2TFS
 
             string issueID = Convert.ToString(issue["IssueId"]);
 
-            // The subquery is compared with =, so the query only works when an issue has at most
-            // one link; with two or more links SQL Server raises an error.
-            string sqlIssueLinksCommand = @"SELECT     issueid AS OtherIssueID, summary AS Title FROM         issuesview WHERE     (issueid =  (SELECT     issuelinks.otherissueid   FROM          issuelinks LEFT OUTER JOIN issuesview AS issuesview_1 ON issuelinks.issueid = issuesview_1.issueid   WHERE      (issuesview_1.issueid = @IssueID)))";
+            // The subquery is compared with IN, so an issue may have any number of links.
+            string sqlIssueLinksCommand = @"SELECT     issueid AS OtherIssueID, summary AS Title FROM         issuesview WHERE     (issueid IN (SELECT     issuelinks.otherissueid   FROM          issuelinks LEFT OUTER JOIN issuesview AS issuesview_1 ON issuelinks.issueid = issuesview_1.issueid   WHERE      (issuesview_1.issueid = @IssueID)))";
 
             SqlCommand sqlIssueLinks = new SqlCommand(sqlIssueLinksCommand, conn);
             sqlIssueLinks.Parameters.AddWithValue("@IssueID", issueID);

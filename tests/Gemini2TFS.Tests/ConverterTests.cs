@@ -28,10 +28,11 @@ namespace Gemini2TFS.Tests
         [Fact]
         public void MigratesOpenIssuesOfTheProject()
         {
+            AddIssue(0, "Unknown type", "Question", "Open");
             AddIssue(1, "Paging fails", "Bug", "For Verification", "Core product",
-                "Steps:<br/>click <b>next</b><ul><li>boom</li></ul>Set &lt;b&gt;AllowPaging&lt;/b&gt; to true");
+                "Steps:<br/>click <b>next</b><ul><li>boom</li></ul>Set &lt;b&gt;AllowPaging&lt;/b&gt; to &amp;lt;true");
             AddIssue(2, "Export to PDF", "Enhancement", "Open", "Skins");
-            AddIssue(3, "Docs", "Task", "Reopened", "Documentation");
+            AddIssue(3, "Docs", "Task", "Reopened", "Documentation", assignee: "Jane Roe");
             AddIssue(4, "Already closed", "Bug", "Closed");
             AddIssue(5, "Prometheus port", "Bug", "Open");
             AddIssue(6, "Other product", "Bug", "Open", project: "RCAL");
@@ -44,7 +45,7 @@ namespace Gemini2TFS.Tests
 
             Dictionary<string, string> bug = Current(items[0]);
             Assert.Equal("Gemini #1\r\n Reported by Ann\r\nSteps:" + Environment.NewLine + "click next" + Environment.NewLine
-                + "-boomSet <b>AllowPaging</b> to true", bug["Description"]);
+                + "-boomSet <b>AllowPaging</b> to &lt;true", bug["Description"]);
             Assert.Equal(@"RadControls\RadGrid", bug["Area Path"]);
             Assert.Equal("1", bug["Priority"]);
             Assert.Equal("John Doe", bug["Assigned To"]);
@@ -54,6 +55,7 @@ namespace Gemini2TFS.Tests
             Assert.Equal(@"RadControls\RadGrid\Skins", feature["Area Path"]);
             Assert.Equal("Active", feature["State"]);
             Assert.Single(items[1].Revisions);
+            Assert.Equal("Jane Roe", Current(items[2])["Assigned To"]);
         }
 
         [Fact]
@@ -95,13 +97,13 @@ namespace Gemini2TFS.Tests
             AddIssue(2, "Follows base", "Bug", "Open");
             AddIssue(3, "Follows closed", "Task", "Open");
             AddIssue(4, "Closed issue", "Bug", "Closed");
-            Sql("INSERT INTO issuelinks VALUES (2, 1), (3, 4)");
+            Sql("INSERT INTO issuelinks VALUES (2, 1), (3, 4), (3, 1)");
 
             Run();
 
             List<SavedWorkItem> items = Store();
             Assert.Equal(new[] { items[0].Id }, items[1].Links);
-            Assert.Empty(items[2].Links);
+            Assert.Equal(new[] { items[0].Id }, items[2].Links);
             Assert.StartsWith("Issue is linked to Gemini ID #4\r\nGemini #3", Current(items[2])["Description"]);
         }
 
@@ -124,6 +126,7 @@ namespace Gemini2TFS.Tests
         {
             AddIssue(1, "", "Bug", "Open");
             AddIssue(2, "Next issue", "Bug", "Open");
+            Sql("INSERT INTO issuecomments VALUES (1, '2026-01-02 10:00', 'carol', 'First')");
 
             string output = Run();
 
@@ -157,10 +160,10 @@ namespace Gemini2TFS.Tests
             Assert.Contains("Connecting to http://tfs.example:8082...", Run());
         }
 
-        private static void AddIssue(int id, string summary, string type, string status, string component = "Core product", string longdesc = "", string project = "RGRI")
+        private static void AddIssue(int id, string summary, string type, string status, string component = "Core product", string longdesc = "", string project = "RGRI", string assignee = "* Unassigned *\t")
         {
-            Sql("INSERT INTO issues VALUES (@p0, @p1, @p2, @p3, @p4, @p5, 'Major', @p6, 'Ann', '* Unassigned *\t')",
-                id, project, summary, longdesc, type, status, component);
+            Sql("INSERT INTO issues VALUES (@p0, @p1, @p2, @p3, @p4, @p5, 'Major', @p6, 'Ann', @p7)",
+                id, project, summary, longdesc, type, status, component, assignee);
         }
 
         private static void Sql(string sql, params object[] values)

@@ -104,20 +104,6 @@ namespace Gemini2TFS
 
                             setAssignedTo(newItem, issue);
 
-
-                            // A Resolved state, attachments, comments and links each call Save, so
-                            // they are added only to an item that is valid.
-                            if (newItem.IsValid())
-                            {
-                                setState(newItem, issue);
-
-                                addAttachments(DBconn, newItem, issue);
-
-                                setComments(newItem, issue);
-
-                                addLinks(store, DBconn, newItem, issue);
-                            }
-
                             // An invalid item is never saved here; its bad fields are only
                             // printed, and the loop goes on to the next issue.
                             if (!newItem.IsValid())
@@ -138,7 +124,20 @@ namespace Gemini2TFS
 
 
 
-                            } else { newItem.Save(); }
+                            } else
+                            {
+                                // A Resolved state, attachments, comments and links each call
+                                // Save, so they are added only to an item that is valid.
+                                setState(newItem, issue);
+
+                                addAttachments(DBconn, newItem, issue);
+
+                                setComments(newItem, issue);
+
+                                addLinks(store, DBconn, newItem, issue);
+
+                                newItem.Save();
+                            }
                         }   
                     }
 

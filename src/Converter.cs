@@ -213,25 +213,25 @@ namespace Gemini2TFS
 
         private static void setDescription(WorkItem item, DataRow issue)
         {
-            string sb = Convert.ToString(issue["longdesc"]);
+            string description = Convert.ToString(issue["longdesc"]);
 
             // Line breaks and list items are turned into newlines before the other tags are
             // removed; otherwise that layout would be lost.
-            sb = Regex.Replace(sb, "<br\\s*(/>|>)", Environment.NewLine);
-            sb = Regex.Replace(sb, "<li>", Environment.NewLine + "-");
+            description = Regex.Replace(description, "<br\\s*(/>|>)", Environment.NewLine);
+            description = Regex.Replace(description, "<li>", Environment.NewLine + "-");
             
             // The lazy pattern strips every remaining tag, including one that spans lines, because
             // (.|\n) also matches a newline.
-            sb = Regex.Replace(sb, "<(.|\\n)*?>", string.Empty);
+            description = Regex.Replace(description, "<(.|\\n)*?>", string.Empty);
 
-            sb = Regex.Replace(sb, "&nbsp;", " ");
+            description = Regex.Replace(description, "&nbsp;", " ");
             // Entities are decoded after tags are stripped, and &amp; last, so text such as
             // &lt;b&gt; or &amp;lt; that was escaped stays in the description as text.
-            sb = Regex.Replace(sb, "&lt;", "<");
-            sb = Regex.Replace(sb, "&gt;", ">");
-            sb = Regex.Replace(sb, "&amp;", "&");
+            description = Regex.Replace(description, "&lt;", "<");
+            description = Regex.Replace(description, "&gt;", ">");
+            description = Regex.Replace(description, "&amp;", "&");
 
-            item.Description = string.Format("Gemini #{0}\r\n Reported by {1}\r\n", Convert.ToInt32(issue["issueid"]), Convert.ToString(issue["reporteddesc"])) + sb;
+            item.Description = string.Format("Gemini #{0}\r\n Reported by {1}\r\n", Convert.ToInt32(issue["issueid"]), Convert.ToString(issue["reporteddesc"])) + description;
         }
 
         private static void setArea(WorkItem item, DataRow issue)

@@ -364,7 +364,7 @@ namespace Gemini2TFS
                 {
                     String fileName = Convert.ToString(attachment["thefilename"]);
 
-                    string only = GetFileNameFromPath(fileName);
+                    string fileNameOnly = GetFileNameFromPath(fileName);
 
                     int contentLength = Convert.ToInt32(attachment["contentlength"]);
                     byte[] fileContent = (System.Byte[])attachment["filecontent"];
@@ -382,7 +382,7 @@ namespace Gemini2TFS
 
                     //To write the file to disk
 
-                    string newFile = dir + @"\" + only;
+                    string newFile = dir + @"\" + fileNameOnly;
 
                     // FileMode.Create overwrites a file of the same name, so two attachments with
                     // the same name on one issue keep only the last one's contents on disk.

@@ -269,17 +269,17 @@ namespace Gemini2TFS
         private static void setState(WorkItem item, DataRow issue)
         {
 
-            Dictionary<string, string> statusDesc = new Dictionary<string, string>();
+            Dictionary<string, string> statusDescToState = new Dictionary<string, string>();
 
-            statusDesc.Add("Open", "Active");
-            statusDesc.Add("In Progress", "Active");
-            statusDesc.Add("For Verification", "Resolved");
-            statusDesc.Add("Reopened", "Active");
-            statusDesc.Add("Postponed", "Active");
+            statusDescToState.Add("Open", "Active");
+            statusDescToState.Add("In Progress", "Active");
+            statusDescToState.Add("For Verification", "Resolved");
+            statusDescToState.Add("Reopened", "Active");
+            statusDescToState.Add("Postponed", "Active");
 
             // An unlisted status throws KeyNotFoundException; Closed issues were already filtered
             // out by the issues query.
-            string state = statusDesc[Convert.ToString(issue["statusdesc"])];
+            string state = statusDescToState[Convert.ToString(issue["statusdesc"])];
 
             switch (state)
             {
